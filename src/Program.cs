@@ -79,7 +79,6 @@ namespace AMRegistrar
             // console window.
             consoleTarget.DetectConsoleAvailable = false;
             // The Grow overflow action never drops messages when the 5000-entry queue is full.
-            // Note that this console target is added but no rule routes to it.
             var atConsoleTarget = new AsyncTargetWrapper(consoleTarget, 5000, AsyncTargetWrapperOverflowAction.Grow);
             config.AddTarget("console", atConsoleTarget);
 
@@ -99,10 +98,12 @@ namespace AMRegistrar
             var asyncFileTarget = new AsyncTargetWrapper(fileTarget, 5000, AsyncTargetWrapperOverflowAction.Grow);
             config.AddTarget("logfile", asyncFileTarget);
 
-            // Only messages of level Info and above reach the file, so any Debug or Trace calls
-            // are dropped.
+            // Only messages of level Info and above reach the file and the console, so any Debug
+            // or Trace calls are dropped.
             LoggingRule rule = new LoggingRule("*", LogLevel.Info, asyncFileTarget);
             config.LoggingRules.Add(rule);
+            LoggingRule consoleRule = new LoggingRule("*", LogLevel.Info, atConsoleTarget);
+            config.LoggingRules.Add(consoleRule);
 
             LogManager.Configuration = config;
         }

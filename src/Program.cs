@@ -35,9 +35,8 @@ namespace AMRegistrar
             }
 
             string arg = args.First();
-            // The verb check is case-sensitive here, although the dispatch below ignores case.
-            // "Register" is rejected at this point.
-            if (!acceptedArgs.Contains(arg))
+            // The verb check ignores case, as the dispatch below does.
+            if (!acceptedArgs.Contains(arg, StringComparer.OrdinalIgnoreCase))
             {
                 logger.Error("Will exit due to unsupported argument ({0})", arg);
                 return;

@@ -547,11 +547,12 @@ namespace AMRegistrar
                     error = string.Format("FAILED to start process ({0}) with args ({1}) due to process null after start", processName, args);
                     return null;
                 }
-                // Standard output is read to the end before standard error. A child that fills the
-                // error pipe while output is still open can block both sides, and the 30 s timeout
-                // below is reached only after both streams close.
+                // Standard error is read in the background while standard output is read to the
+                // end, so a child that fills the error pipe cannot block. The 30 s timeout below
+                // is reached only after both streams close.
+                var errorTask = process.StandardError.ReadToEndAsync();
                 output = process.StandardOutput.ReadToEnd();
-                error = process.StandardError.ReadToEnd();
+                error = errorTask.Result;
                 logger.Info("Will wait for process {0} with args {1} to exit", processName, args);
                 // If the process times out it is left running, and its output is discarded.
                 if (!process.WaitForExit(30000))    //wait upto 30sec
@@ -564,6 +565,10 @@ namespace AMRegistrar
             {
                 error = string.Format("FAILED to execute process ({0}) withs args ({1}) due to {2}", processName, args, ex.Message);
                 return null;
+            }
+            finally
+            {
+                process?.Dispose();
             }
             logger.Info("Did execute process {0} with args {1} to exit", processName, args);
             return output;

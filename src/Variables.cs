@@ -178,6 +178,7 @@ namespace AMRegistrar
                     catch (Exception ex)
                     {
                         logger.Error("FAILED to get dll install directory due to {0}", ex.Message);
+                        dllInstallDirectory = null;
                         return null;
                     }
                 }
@@ -193,12 +194,11 @@ namespace AMRegistrar
                 {
                     try
                     {
-                        // The field is assigned before the existence check. On a later call it is
-                        // already non-empty, so a missing folder is returned instead of null.
                         dllSourcesDirectory = Path.Combine(AppInstallDirectory, DLL_FOLDER_NAME);
                         if (!Directory.Exists(dllSourcesDirectory))
                         {
                             logger.Error("DLL sources directory does not exist at {0}", dllSourcesDirectory);
+                            dllSourcesDirectory = null;
                             return null;
                         }
                     }

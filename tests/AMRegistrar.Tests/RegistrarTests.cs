@@ -18,11 +18,12 @@ public class RegistrarTests : IDisposable
         var info = new ProcessStartInfo(file, args) { WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment["XDG_CONFIG_HOME"] = Path.Combine(workingDirectory, "config");
         using var process = Process.Start(info);
-        string output = process.StandardOutput.ReadToEnd();
-        string error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, file + " " + args + ": " + output + error);
-        return output;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        bool exited = process.WaitForExit(120000);
+        if (!exited) process.Kill(true);
+        Assert.True(exited && process.ExitCode == 0, file + " " + args + ": " + output.Result + error.Result);
+        return output.Result;
     }
 
     string Layout(string version) => Run("bash", $"\"{Path.Combine(Repo, "stubs", "layout.sh")}\" \"{dir}\" {version}", dir).Trim();
@@ -80,7 +81,7 @@ public class RegistrarTests : IDisposable
 
     [Theory]
     [InlineData("", "Will exit due to invalid argument")]
-    [InlineData("Register", "Will exit due to unsupported argument (Register)")]
+    [InlineData("install", "Will exit due to unsupported argument (install)")]
     public void AMissingOrUnsupportedVerbDoesNothing(string args, string message)
     {
         Layout("1.0");
@@ -104,6 +105,19 @@ public class RegistrarTests : IDisposable
         Assert.Contains($"RegAsm_x64.exe {install}/AirMount.exe", Registry);
         Assert.DoesNotContain("RegisterExtensionDotNet40", Registry);
         Assert.Contains("Missing EZNamespace DLL LogicNP.EZNamespaceExtensions.dll", Log);
+    }
+
+    [Fact]
+    public void ARegistrationToolThatWritesMuchToStandardErrorDoesNotHangRegister()
+    {
+        string install = Layout("1.0");
+        string tool = Path.Combine(install, "dll", "RegisterExtensionDotNet40_x64.exe");
+        File.WriteAllText(tool, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' w >&2\necho Assembly registered for COM Interop\n");
+        Run("chmod", $"+x \"{tool}\"", dir);
+        AMRegistrar("1.0", "register");
+
+        Assert.Contains($"RegisterExtensionDotNet40_x86.exe {Resource("1.0")}/AirMount.dll", Registry);
+        Assert.DoesNotContain("FAILED", Log);
     }
 
     [Fact]

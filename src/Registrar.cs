@@ -194,7 +194,7 @@ namespace AMRegistrar
         public void Unregister()
         {
             // unregister AM exe
-            if (!UnregisterRegisterAirMountEXE())
+            if (!UnregisterAirMountEXE())
             {
                 logger.Error("FAILED to unregister AirMount EXE at {0}", AirMountExePath);
             }
@@ -296,7 +296,7 @@ namespace AMRegistrar
             return true;
         }
 
-        bool UnregisterRegisterAirMountEXE()
+        bool UnregisterAirMountEXE()
         {
             if (string.IsNullOrEmpty(AirMountExePath))
             {

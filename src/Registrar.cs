@@ -393,15 +393,15 @@ namespace AMRegistrar
 
                 // The registration tools are run from the resource folder, so they must be among
                 // the copied files.
-                string ezRegiterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X86);
+                string ezRegisterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X86);
                 // The 32-bit registration always runs, even on a 64-bit OS.
-                bool success = RegisterAirMountDLL(ezRegiterUtilityPath, ezDLLPath, airmountDLLPath);
+                bool success = RegisterAirMountDLL(ezRegisterUtilityPath, ezDLLPath, airmountDLLPath);
 
                 bool success2 = true;
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    ezRegiterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X64);
-                    success2 = RegisterAirMountDLL(ezRegiterUtilityPath, ezDLLPath, airmountDLLPath);
+                    ezRegisterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X64);
+                    success2 = RegisterAirMountDLL(ezRegisterUtilityPath, ezDLLPath, airmountDLLPath);
                 }
 
                 return  (success && success2);
@@ -472,14 +472,14 @@ namespace AMRegistrar
                 }
                 
 
-                string ezRegiterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X86);
-                bool success = UnregisterAirMountDLL(ezRegiterUtilityPath, ezDLLPath, airmountDLLPath);
+                string ezRegisterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X86);
+                bool success = UnregisterAirMountDLL(ezRegisterUtilityPath, ezDLLPath, airmountDLLPath);
 
                 bool success2 = true;
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    ezRegiterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X64);
-                    success2 = UnregisterAirMountDLL(ezRegiterUtilityPath, ezDLLPath, airmountDLLPath);
+                    ezRegisterUtilityPath = Path.Combine(dllInstallDirectory, EZ_NS_REGISTER_TOOL_X64);
+                    success2 = UnregisterAirMountDLL(ezRegisterUtilityPath, ezDLLPath, airmountDLLPath);
                 }
 
                 return  (success && success2);

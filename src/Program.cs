@@ -78,8 +78,8 @@ namespace AMRegistrar
             // console window.
             consoleTarget.DetectConsoleAvailable = false;
             // The Grow overflow action never drops messages when the 5000-entry queue is full.
-            var atConsoleTarget = new AsyncTargetWrapper(consoleTarget, 5000, AsyncTargetWrapperOverflowAction.Grow);
-            config.AddTarget("console", atConsoleTarget);
+            var asyncConsoleTarget = new AsyncTargetWrapper(consoleTarget, 5000, AsyncTargetWrapperOverflowAction.Grow);
+            config.AddTarget("console", asyncConsoleTarget);
 
             // Logs go to %APPDATA%\AirMount\logs. A file is rolled at 1 MB, and at most 7 archives
             // are kept.
@@ -101,7 +101,7 @@ namespace AMRegistrar
             // or Trace calls are dropped.
             LoggingRule rule = new LoggingRule("*", LogLevel.Info, asyncFileTarget);
             config.LoggingRules.Add(rule);
-            LoggingRule consoleRule = new LoggingRule("*", LogLevel.Info, atConsoleTarget);
+            LoggingRule consoleRule = new LoggingRule("*", LogLevel.Info, asyncConsoleTarget);
             config.LoggingRules.Add(consoleRule);
 
             LogManager.Configuration = config;
